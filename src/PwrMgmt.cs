@@ -1391,7 +1391,7 @@ namespace PowerMgmt
                     {
                         WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is more than a minute so change schedule to reflect AMT and OS time delay.  AMT time is : " + AMT.ToString() + " and OS Universal time is " + CurrUniversalTime.ToString());
                         //Go to Universal
-                        Config.InputTime = Config.InputTime.Add(difference);
+                        Config.InputTime = Config.InputTime.Subtract(difference);
                     }
                     else if (difference.Minutes < DelayTime)
                     {
@@ -1401,7 +1401,7 @@ namespace PowerMgmt
                     else
                     {
                         WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is more than a minute so change schedule to reflect AMT and OS time delay.  AMT time is : " + AMT.ToString() + " and OS Universal time is " + CurrUniversalTime.ToString());
-                        Config.InputTime = Config.InputTime.Add(difference);
+                        Config.InputTime = Config.InputTime.Subtract(difference);
                     }
 
                 }
