@@ -47,7 +47,10 @@ sealed class Machine : IDisposable
         };
         start.Environment["TZ"] = timeZone;
         start.Environment["LANG"] = language;
-        start.Environment.Remove("LC_ALL");
+        foreach (string name in start.Environment.Keys.Where(name => name.StartsWith("LC_")).ToList())
+        {
+            start.Environment.Remove(name);
+        }
         using Process process = Process.Start(start)!;
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
