@@ -413,7 +413,7 @@ namespace PowerMgmt
                             }
                             catch (IndexOutOfRangeException)
                             {
-                                Console.WriteLine("Invalid Input for -p");
+                                Console.WriteLine("Invalid Input for -m");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Month");
                                 bDaySpecified = true;
                             }
@@ -446,7 +446,7 @@ namespace PowerMgmt
                                 else
                                 {
                                     Console.WriteLine("Invalid Input for -d");
-                                    WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Month should be between 1-31");
+                                    WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Day should be between 1-31");
                                     bDaySpecified = true;
                                 }
                             }
@@ -544,8 +544,8 @@ namespace PowerMgmt
                                         // else sets the error flag.
                                         if (!day.ToString().ToUpper(CultureInfo.CurrentCulture).Equals("AM") && !day.ToString().ToUpper(CultureInfo.CurrentCulture).Equals("PM"))
                                         {
-                                            Console.WriteLine("Invalid Input for -y");
-                                            WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found year entered twice.  Need only one inputted.");
+                                            Console.WriteLine("Invalid Input for -c");
+                                            WriteLog(System.DateTime.Now.ToString() + " - ParseInput: AM/PM part of the time is not valid.");
                                             bDaySpecified = true;
                                          }
                                     }
@@ -1156,7 +1156,7 @@ namespace PowerMgmt
                 }
                 if (!DigitalCheck.WinTrust.WinVerifyTrust(System.IO.Path.Combine(Application.StartupPath, "Intel.Wsman.Scripting.dll")))
                 {
-                    WriteLog(System.DateTime.Now.ToString() + " - CheckDigitalSignature: IWSManClient.dll has signing or verfication issues");
+                    WriteLog(System.DateTime.Now.ToString() + " - CheckDigitalSignature: Intel.Wsman.Scripting.dll has signing or verfication issues");
                     digitalSign = false;
                 }
             }
@@ -2126,7 +2126,7 @@ namespace PowerMgmt
 
 
             // Trimming starts once the log passes 2000 lines. This call then rewrites the file and
-            // does not append the passed text.
+            // appends the passed text after it.
             if (intLogLineCount > 2000)
             {
                 // make a copy of  our current 2000 lines
@@ -2173,7 +2173,6 @@ namespace PowerMgmt
                 File.Copy(strTmpLogPath, strLogPath);
                 File.Delete(strTmpLogPath);
             }
-            else
             {
                 //Write information to the end of the file
                 StreamWriter writer = new StreamWriter(strLogPath, true);

@@ -30,6 +30,18 @@ public class StartTests
     }
 
     [Fact]
+    public void ATokenAfterTheTimeThatIsNeitherAmNorPmIsTheTimesError()
+    {
+        using var machine = new Machine();
+
+        var (exit, output) = machine.Start("-p 0 -m 12 -d 24 -y 2030 -c 7:30 XM -o 0");
+
+        Assert.Equal(1, exit);
+        Assert.Contains("Invalid Input for -c", output);
+        Assert.Contains("AM/PM part of the time is not valid", machine.Log);
+    }
+
+    [Fact]
     public void AnyOsButWindows7IsRefused()
     {
         using var machine = new Machine();
