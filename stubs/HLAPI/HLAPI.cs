@@ -25,20 +25,20 @@ namespace Intel.Manageability.AlarmClock
 {
     public class AlarmInterval
     {
+        private readonly int days;
+        private readonly int hours;
+        private readonly int minutes;
+
         public AlarmInterval(int days, int hours, int minutes)
         {
-            Days = days;
-            Hours = hours;
-            Minutes = minutes;
+            this.days = days;
+            this.hours = hours;
+            this.minutes = minutes;
         }
-
-        public int Days { get; }
-        public int Hours { get; }
-        public int Minutes { get; }
 
         public override string ToString()
         {
-            return Days + " days " + Hours + " hours " + Minutes + " minutes";
+            return days + " days " + hours + " hours " + minutes + " minutes";
         }
     }
 
@@ -70,23 +70,21 @@ namespace Intel.Manageability
         public enum AuthMethod { Digest, Kerberos }
 
         /// <summary>
-        /// The last three settings are always passed as null by the program; this stand-in keeps
-        /// none of them.
+        /// The program passes the last three settings as null. The connection to this stand-in
+        /// is the same with TLS or without, so it keeps neither that flag nor the certificate.
         /// </summary>
         public ConnectionInfoEX(string host, string userName, string password, bool secure, string certificate, AuthMethod authentication, object setting1, object setting2, object setting3)
         {
             Host = host;
             UserName = userName;
             Password = password;
-            Secure = secure;
             Authentication = authentication;
         }
 
-        public string Host { get; }
-        public string UserName { get; }
-        public string Password { get; }
-        public bool Secure { get; }
-        public AuthMethod Authentication { get; }
+        internal string Host { get; }
+        internal string UserName { get; }
+        internal string Password { get; }
+        internal AuthMethod Authentication { get; }
     }
 
     public interface ITimeSynchronization
