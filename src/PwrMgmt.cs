@@ -815,7 +815,7 @@ namespace PowerMgmt
 
 
             //Get CurrentCulture and format
-            if (bMonth && bDSpecified && bYear && bTimeSpecified)
+            if (!bDelete && bMonth && bDSpecified && bYear && bTimeSpecified)
             {
                 // The culture's short date pattern decides which field goes first, second and
                 // third, so the built string can be parsed back with the same culture.
@@ -1778,10 +1778,11 @@ namespace PowerMgmt
             try
             {
                 WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Deleting any previous scheduled tasks for Shutdown");
-                // Old tasks are removed first, so only the newest schedule remains. The processes
-                // are not waited on, and a delete of a task that does not exist is not checked.
-                using (Process.Start("Schtasks", "/delete /TN \"Shutdown\" /F")) { }
-                using (Process.Start("Schtasks", "/delete /TN \"ShutdownLO\" /F")) { }
+                // Old tasks are removed first, so only the newest schedule remains. Each delete is
+                // waited on, so it cannot remove the task created next. A delete of a task that
+                // does not exist is not checked.
+                using (Process deleteProcess = Process.Start("Schtasks", "/delete /TN \"Shutdown\" /F")) { deleteProcess.WaitForExit(); }
+                using (Process deleteProcess = Process.Start("Schtasks", "/delete /TN \"ShutdownLO\" /F")) { deleteProcess.WaitForExit(); }
 
                 if (Config.Reoccurance.Equals(1))
                 {

@@ -44,6 +44,20 @@ public class ShutdownTests
         Assert.Contains($"Command: \"{machine.PathOf("Turnoff.exe")}\" 1", Task(machine, "Shutdown"));
     }
 
+    [Fact]
+    public void SlowDeleteLeavesTheNewTasks()
+    {
+        using var machine = new Machine();
+        // "Schtasks" is the name the program deletes with; "Schtasks.exe" creates.
+        File.WriteAllText(machine.PathOf("Schtasks"), "#!/usr/bin/env bash\nsleep 1\nexec \"$(dirname \"$0\")/Schtasks.exe\" \"$@\"\n");
+
+        var (exit, _) = machine.Start($"-p 0 {When} -o 0");
+
+        Assert.Equal(0, exit);
+        Assert.True(File.Exists(machine.PathOf(Path.Combine("Tasks", "Shutdown"))));
+        Assert.True(File.Exists(machine.PathOf(Path.Combine("Tasks", "ShutdownLO"))));
+    }
+
     [Theory]
     [InlineData("C", "MM/dd/yyyy")]
     [InlineData("en_GB.UTF-8", "dd/MM/yyyy")]
