@@ -54,8 +54,8 @@ public class ShutdownTests
         var (exit, _) = machine.Start($"-p 0 {When} -o 0");
 
         Assert.Equal(0, exit);
-        Assert.True(File.Exists(machine.PathOf(Path.Combine("Tasks", "Shutdown"))));
-        Assert.True(File.Exists(machine.PathOf(Path.Combine("Tasks", "ShutdownLO"))));
+        Assert.Contains("Schedule: ONCE", Task(machine, "Shutdown"));
+        Assert.Contains("Schedule: ONCE", Task(machine, "ShutdownLO"));
     }
 
     [Theory]
