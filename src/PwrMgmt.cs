@@ -255,8 +255,7 @@ namespace PowerMgmt
 
         /// <summary>
         /// Reads the switches into Config and works out the final InputTime. It returns false after
-        /// printing the usage text on any error. bDaySpecified is used throughout as the "some
-        /// input was invalid" flag, not as a record of a day switch.
+        /// printing the usage text on any error, which bInvalidInput records.
         /// </summary>
         private static bool ParseInput(string[] inputs)
         {
@@ -299,7 +298,7 @@ namespace PowerMgmt
             // switch counts as an error.
             bool bDSpecified = false;
             bool bOSpecified = false;
-            bool bDaySpecified = false;
+            bool bInvalidInput = false;
             bool bAMTUser = false;
             bool bTimeSpecified = false;
             bool bTLSSet = false;
@@ -358,27 +357,27 @@ namespace PowerMgmt
                                     // Any invalid value sets the shared error flag. Parsing still
                                     // continues, so every bad switch is reported before the usage
                                     // text appears.
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid Input for -p");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Power On or Off");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -p");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Power On or Off");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         else
                         {
                             Console.WriteLine("Invalid Input for -p");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found a 1 and 0 inputted for PowerOn and Off.  Need only one inputted.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -402,20 +401,20 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid Input for -m");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Month should be between 1-12");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid Input for -m");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Month");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -m");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Month");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
 
                         }
@@ -423,7 +422,7 @@ namespace PowerMgmt
                         {
                             Console.WriteLine("Invalid Input for -m");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found month entered twice.  Need only one inputted.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -447,27 +446,27 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid Input for -d");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Day should be between 1-31");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid Input for -d");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Day");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -d");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Day");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         else
                         {
                             Console.WriteLine("Invalid Input for -d");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found day entered twice.  Need only one inputted.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -491,20 +490,20 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid Input for -y");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Year should be between 4 digits long");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid Input for -y");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Year");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -y");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to Convert the parameter for Year");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
 
                         }
@@ -512,7 +511,7 @@ namespace PowerMgmt
                         {
                             Console.WriteLine("Invalid Input for -y");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found year entered twice.  Need only one inputted.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -546,7 +545,7 @@ namespace PowerMgmt
                                         {
                                             Console.WriteLine("Invalid Input for -c");
                                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: AM/PM part of the time is not valid.");
-                                            bDaySpecified = true;
+                                            bInvalidInput = true;
                                          }
                                     }
 
@@ -567,7 +566,7 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid Input for -c");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: time format not HH:MM");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                                 //Check for HH:MM
                                 if (day.ToUpper(CultureInfo.CurrentCulture) == "NONE")
@@ -583,7 +582,7 @@ namespace PowerMgmt
                                     {
                                         Console.WriteLine("Invalid Input for -c");
                                         WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid 24 hour time inputted.");
-                                        bDaySpecified = true;
+                                        bInvalidInput = true;
                                     }
                                 }
                                 else
@@ -601,7 +600,7 @@ namespace PowerMgmt
                                     {
                                         Console.WriteLine("Invalid Input for -c");
                                         WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid time inputted.");
-                                        bDaySpecified = true;
+                                        bInvalidInput = true;
                                     }
                                 }
 
@@ -610,20 +609,20 @@ namespace PowerMgmt
                             {
                                 Console.WriteLine("Invalid Input for -c");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid input for Time");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -c");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid input for Time");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         else
                         {
                             Console.WriteLine("Invalid Input for -c");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid input for Time");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -645,27 +644,27 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid Input for -o");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Occurrence switch does not have a valid input.");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid Input for -o");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to compare occurrence bit.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid Input for -o");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to convert input to -o.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         else
                         {
                             Console.WriteLine("Invalid Input for -o");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found a reoccuring and single occurrence switch.  Need only one inputted.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -689,20 +688,20 @@ namespace PowerMgmt
                                 {
                                     Console.WriteLine("Invalid input for -s");
                                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: TLS setting is not 1 or 0.  Please use correct switch.");
-                                    bDaySpecified = true;
+                                    bInvalidInput = true;
                                 }
                             }
                             catch (IndexOutOfRangeException)
                             {
                                 Console.WriteLine("Invalid input for -s");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to store tls settings.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                             catch (FormatException)
                             {
                                 Console.WriteLine("Invalid input for -s");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Unable to store tls settings.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         else
@@ -714,7 +713,7 @@ namespace PowerMgmt
                             {
                                 Console.WriteLine("Invalid input for -s");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Found more than one tls switch.  Need only one inputted.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         break;
@@ -735,19 +734,19 @@ namespace PowerMgmt
                         {
                             Console.WriteLine("Invalid input for -t");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Problem reading the minutes input from the time switch.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         catch (IndexOutOfRangeException)
                         {
                             Console.WriteLine("Invalid input for -t");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Problem reading the minutes input from the time switch.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         catch (FormatException)
                         {
                             Console.WriteLine("Invalid input for -t");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Problem reading the minutes input from the time switch.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -775,14 +774,14 @@ namespace PowerMgmt
                             {
                                 Console.WriteLine("Missing information for Digest");
                                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Digest account selected but no password sent in with user account.");
-                                bDaySpecified = true;
+                                bInvalidInput = true;
                             }
                         }
                         catch (IndexOutOfRangeException)
                         {
                             Console.WriteLine("-a was used in the command line with no input. If using Kerberos, do not use -a.  If using Digest, please input AMT username and password.");
                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Missing input for -a.");
-                            bDaySpecified = true;
+                            bInvalidInput = true;
                         }
                         break;
                     #endregion
@@ -797,7 +796,7 @@ namespace PowerMgmt
                     // a switch has already consumed its expected tokens.
                     default:
                         WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Invalid arguement found for " + inputs[i]);
-                        bDaySpecified = true;
+                        bInvalidInput = true;
                         break;
                 }
             }
@@ -916,7 +915,7 @@ namespace PowerMgmt
                     {
                         Console.WriteLine("Invalid Input for date and time.  Please verify your input for -m, -d, -y, -c");
                         WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date/Time was not recognized.");
-                        bDaySpecified = true;
+                        bInvalidInput = true;
                     }
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: " + Config.InputTime.ToString());
                 }
@@ -931,7 +930,7 @@ namespace PowerMgmt
                     {
                         Console.WriteLine("Invalid Input for date and time.  Please verify your input for -m, -d, -y, -c");
                         WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date/Time was not recognized.");
-                        bDaySpecified = true;
+                        bInvalidInput = true;
                     }
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: " + Config.InputTime.ToString());
                 }
@@ -940,13 +939,13 @@ namespace PowerMgmt
                 // forward. If parsing failed above, InputTime is still its default and the error
                 // flag blocks every branch.
                 int timeDiffernce = DateTime.Compare(System.DateTime.Now, Config.InputTime);
-                if (timeDiffernce < 0 && !bDaySpecified)
+                if (timeDiffernce < 0 && !bInvalidInput)
                 {
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Input Time is later than current date/time so no change is made");
                     // A future time is kept exactly as entered.
                     bDSpecified = true;
                 }
-                else if (timeDiffernce == 0 && !bDaySpecified)
+                else if (timeDiffernce == 0 && !bInvalidInput)
                 {
                     //updating time to tomorrow
                     Config.InputTime = Config.InputTime.AddDays(1);
@@ -954,7 +953,7 @@ namespace PowerMgmt
                     bDatePassed = true;
                     bDSpecified = true;
                 }
-                else if (timeDiffernce > 0 && !bDaySpecified)
+                else if (timeDiffernce > 0 && !bInvalidInput)
                 {
                     // A past date is replaced by today's date at the same clock time. For example,
                     // entering 1 January 08:00 on 5 March at 10:00 gives 5 March 08:00. That time
@@ -996,7 +995,7 @@ namespace PowerMgmt
                 {
                     Console.WriteLine("Too many switches for -del.  Please verify your input for -del -s.  If using Digest use -a switch.");
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Too many inputs for -del.  Need input for -s and possible -a");
-                    bDaySpecified = true;
+                    bInvalidInput = true;
                 }
                 else if (bTLSSet)
                 {
@@ -1007,14 +1006,14 @@ namespace PowerMgmt
                 {
                     Console.WriteLine("Missing information for -del.  Please verify your input for -del -o -s.  If using Digest use -a switch.");
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Missing information for -del.  Need input for -o -s and possible -a");
-                    bDaySpecified = true;
+                    bInvalidInput = true;
                 }
             }
             else
             {
                 Console.WriteLine("Missing information for date and time.  Please verify your input for -m, -d, -y, -c");
                 WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date/Time was not recognized.");
-                bDaySpecified = true;
+                bInvalidInput = true;
             }
 
 
@@ -1042,19 +1041,19 @@ namespace PowerMgmt
                 {
                     Console.WriteLine("Missing information.  When using Power on, make sure -p -o -s are used");
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Not all required input was inputted.");
-                    bDaySpecified = true;
+                    bInvalidInput = true;
                 }
 
                 if (Config.PowerStatus.Equals(0) && !(bPSpecified && bOSpecified))
                 {
                     Console.WriteLine("Missing information.  When using Power off, make sure -p -o are used");
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Not all required input was inputted.");
-                    bDaySpecified = true;
+                    bInvalidInput = true;
                 }
             }
             // Every error found above leads here. The usage text is printed once and the caller
             // exits with code 1.
-            if (bDaySpecified)
+            if (bInvalidInput)
             {
                 Console.WriteLine("");
                 Console.WriteLine("Usage: PowerMgmt.exe -p [1|0] -m month -d day -y year -c time -o [0:1] -s [0|1] [-t time] [-a username password] [-del].");
