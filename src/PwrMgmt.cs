@@ -317,7 +317,7 @@ namespace PowerMgmt
             times[0] = "NONE";
             // This becomes "AM" or "PM" when -c is followed by a 12-hour suffix, and stays "NONE"
             // for 24-hour input.
-            string day = "NONE";
+            string amPm = "NONE";
 
             #endregion
 
@@ -530,18 +530,18 @@ namespace PowerMgmt
                                     // and 12-hour input. If -c is the last argument, the lookup
                                     // throws, the inner catch swallows it, and the time is treated
                                     // as 24-hour.
-                                    day = inputs[i + 1];
+                                    amPm = inputs[i + 1];
                                     // A following token that contains '-' is taken to be the next
                                     // switch, which means no AM/PM was given.
-                                    if (day.ToString().Contains('-'))
+                                    if (amPm.Contains('-'))
                                     {
-                                        day = "NONE";
+                                        amPm = "NONE";
                                     }
                                     else
                                     {
                                         // Any other following token must be AM or PM. Anything
                                         // else sets the error flag.
-                                        if (!day.ToString().ToUpper(CultureInfo.CurrentCulture).Equals("AM") && !day.ToString().ToUpper(CultureInfo.CurrentCulture).Equals("PM"))
+                                        if (!amPm.ToUpper(CultureInfo.CurrentCulture).Equals("AM") && !amPm.ToUpper(CultureInfo.CurrentCulture).Equals("PM"))
                                         {
                                             Console.WriteLine("Invalid Input for -c");
                                             WriteLog(System.DateTime.Now.ToString() + " - ParseInput: AM/PM part of the time is not valid.");
@@ -569,7 +569,7 @@ namespace PowerMgmt
                                     bInvalidInput = true;
                                 }
                                 //Check for HH:MM
-                                if (day.ToUpper(CultureInfo.CurrentCulture) == "NONE")
+                                if (amPm.ToUpper(CultureInfo.CurrentCulture) == "NONE")
                                 {
                                     // 24-hour input needs hours from 0 to 23 and minutes from 0 to
                                     // 59. Non-numeric parts throw FormatException, which is caught
@@ -902,14 +902,14 @@ namespace PowerMgmt
 
 
 
-                if (times.Length == 2 && !day.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
+                if (times.Length == 2 && !amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                 {
                     try
                     {
                         // The pieces are joined with "/" and parsed with the current culture. With
                         // "M/d/yyyy", for example, "9/5/2011 1:00 PM" is 5 September at 13:00. An
                         // impossible date such as 31/4 fails here.
-                        Config.InputTime = DateTime.Parse(cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1] + " " + day, CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
                     }
                     catch (FormatException)
                     {
@@ -919,7 +919,7 @@ namespace PowerMgmt
                     }
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: " + Config.InputTime.ToString());
                 }
-                else if (times.Length == 2 && day.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
+                else if (times.Length == 2 && amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                 {
                     WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date inputted " + cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1]);
                     try
@@ -958,11 +958,11 @@ namespace PowerMgmt
                     // A past date is replaced by today's date at the same clock time. For example,
                     // entering 1 January 08:00 on 5 March at 10:00 gives 5 March 08:00. That time
                     // has also passed, so it becomes 6 March 08:00.
-                    if (times.Length == 2 && !day.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
+                    if (times.Length == 2 && !amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                     {
-                        Config.InputTime = DateTime.Parse(rM + "/" + rD + "/" + rY + " " + times[0] + ":" + times[1] + " " + day, CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(rM + "/" + rD + "/" + rY + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
                     }
-                    else if (times.Length == 2 && day.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
+                    else if (times.Length == 2 && amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                     {
                         Config.InputTime = DateTime.Parse(rM + "/" + rD + "/" + rY + " " + times[0] + ":" + times[1], CultureInfo.CurrentCulture);
                     }
