@@ -818,78 +818,78 @@ namespace PowerMgmt
             {
                 // The culture's short date pattern decides which field goes first, second and
                 // third, so the built string can be parsed back with the same culture.
-                DateTimeFormatInfo a = CultureInfo.CreateSpecificCulture(System.Globalization.CultureInfo.CurrentCulture.Name).DateTimeFormat;
-                WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Date/Time pattern is " + a.ShortDatePattern);
+                DateTimeFormatInfo dateFormat = CultureInfo.CreateSpecificCulture(System.Globalization.CultureInfo.CurrentCulture.Name).DateTimeFormat;
+                WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Date/Time pattern is " + dateFormat.ShortDatePattern);
                 
-                // cMonth, cDay and cYear hold the first, second and third date fields in culture
-                // order, not the month, day and year. For example, with "dd/MM/yyyy" and -m 9 -d 5
-                // -y 2011, they become 5, 9 and 2011. rM, rD and rY hold today's date in the same
-                // order.
-                string dateTimePattern = a.ShortDatePattern;
-                string cMonth = "NONE";
-                string cDay = "NONE";
-                string cYear = "NONE";
+                // firstField, secondField and thirdField hold the date in culture order. For
+                // example, with "dd/MM/yyyy" and -m 9 -d 5 -y 2011, they become 5, 9 and 2011. The
+                // todayFirstField, todaySecondField and todayThirdField hold today's date in the
+                // same order.
+                string dateTimePattern = dateFormat.ShortDatePattern;
+                string firstField = "NONE";
+                string secondField = "NONE";
+                string thirdField = "NONE";
 
 
-                string rM = "NONE";
-                string rD = "NONE";
-                string rY = "NONE";
+                string todayFirstField = "NONE";
+                string todaySecondField = "NONE";
+                string todayThirdField = "NONE";
                 try
                 {
                     // The pattern is split on the culture's own date separator. A pattern with
                     // fewer than three fields throws here, and the run stops with an "unrecognized
                     // Date format" message.
-                    string[] patterns = dateTimePattern.Split(a.DateSeparator.ToCharArray());
+                    string[] patterns = dateTimePattern.Split(dateFormat.DateSeparator.ToCharArray());
                     if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
-                        cMonth = months.ToString(CultureInfo.CurrentCulture);
-                        rM = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
+                        firstField = months.ToString(CultureInfo.CurrentCulture);
+                        todayFirstField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
                     }
                     else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
-                        cMonth = days.ToString(CultureInfo.CurrentCulture);
-                        rM = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
+                        firstField = days.ToString(CultureInfo.CurrentCulture);
+                        todayFirstField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
                     }
                     else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
-                        cMonth = years.ToString(CultureInfo.CurrentCulture);
-                        rM = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
+                        firstField = years.ToString(CultureInfo.CurrentCulture);
+                        todayFirstField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
                     }
 
 
                     if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
-                        cDay = months.ToString(CultureInfo.CurrentCulture);
-                        rD = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
+                        secondField = months.ToString(CultureInfo.CurrentCulture);
+                        todaySecondField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
                     }
                     else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
-                        cDay = days.ToString(CultureInfo.CurrentCulture);
-                        rD = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
+                        secondField = days.ToString(CultureInfo.CurrentCulture);
+                        todaySecondField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
                     }
                     else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
-                        cDay = years.ToString(CultureInfo.CurrentCulture);
-                        rD = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
+                        secondField = years.ToString(CultureInfo.CurrentCulture);
+                        todaySecondField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
                     }
 
 
                     if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
-                        cYear = months.ToString(CultureInfo.CurrentCulture);
-                        rY = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
+                        thirdField = months.ToString(CultureInfo.CurrentCulture);
+                        todayThirdField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
 
                     }
                     else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
-                        cYear = days.ToString(CultureInfo.CurrentCulture);
-                        rY = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
+                        thirdField = days.ToString(CultureInfo.CurrentCulture);
+                        todayThirdField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
 
                     }
                     else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
-                        cYear = years.ToString(CultureInfo.CurrentCulture);
-                        rY = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
+                        thirdField = years.ToString(CultureInfo.CurrentCulture);
+                        todayThirdField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
 
                     }
                 }
@@ -909,7 +909,7 @@ namespace PowerMgmt
                         // The pieces are joined with "/" and parsed with the current culture. With
                         // "M/d/yyyy", for example, "9/5/2011 1:00 PM" is 5 September at 13:00. An
                         // impossible date such as 31/4 fails here.
-                        Config.InputTime = DateTime.Parse(cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(firstField + "/" + secondField + "/" + thirdField + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
                     }
                     catch (FormatException)
                     {
@@ -921,10 +921,10 @@ namespace PowerMgmt
                 }
                 else if (times.Length == 2 && amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                 {
-                    WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date inputted " + cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1]);
+                    WriteLog(System.DateTime.Now.ToString() + " - ParseInput: Date inputted " + firstField + "/" + secondField + "/" + thirdField + " " + times[0] + ":" + times[1]);
                     try
                     {
-                        Config.InputTime = DateTime.Parse(cMonth + "/" + cDay + "/" + cYear + " " + times[0] + ":" + times[1], CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(firstField + "/" + secondField + "/" + thirdField + " " + times[0] + ":" + times[1], CultureInfo.CurrentCulture);
                     }
                     catch (FormatException)
                     {
@@ -960,11 +960,11 @@ namespace PowerMgmt
                     // has also passed, so it becomes 6 March 08:00.
                     if (times.Length == 2 && !amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                     {
-                        Config.InputTime = DateTime.Parse(rM + "/" + rD + "/" + rY + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(todayFirstField + "/" + todaySecondField + "/" + todayThirdField + " " + times[0] + ":" + times[1] + " " + amPm, CultureInfo.CurrentCulture);
                     }
                     else if (times.Length == 2 && amPm.ToUpper(CultureInfo.CurrentCulture).Equals("NONE"))
                     {
-                        Config.InputTime = DateTime.Parse(rM + "/" + rD + "/" + rY + " " + times[0] + ":" + times[1], CultureInfo.CurrentCulture);
+                        Config.InputTime = DateTime.Parse(todayFirstField + "/" + todaySecondField + "/" + todayThirdField + " " + times[0] + ":" + times[1], CultureInfo.CurrentCulture);
                     }
 
                     // The comparison is done again with the rebuilt time, because today's date at
@@ -1907,61 +1907,61 @@ namespace PowerMgmt
                     {
                         // /SD needs the date in the order of the current culture. For example,
                         // with "dd/MM/yyyy", 5 September 2011 becomes "05/09/2011".
-                        DateTimeFormatInfo a = CultureInfo.CreateSpecificCulture(System.Globalization.CultureInfo.CurrentCulture.Name).DateTimeFormat;
-                        WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Date/Time pattern is " + a.ShortDatePattern);
+                        DateTimeFormatInfo dateFormat = CultureInfo.CreateSpecificCulture(System.Globalization.CultureInfo.CurrentCulture.Name).DateTimeFormat;
+                        WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Date/Time pattern is " + dateFormat.ShortDatePattern);
 
-                        string dateTimePattern = a.ShortDatePattern;
-                        string cMonth = "NONE";
-                        string cDay = "NONE";
-                        string cYear = "NONE";
+                        string dateTimePattern = dateFormat.ShortDatePattern;
+                        string firstField = "NONE";
+                        string secondField = "NONE";
+                        string thirdField = "NONE";
 
                         try
                         {
                             // A pattern with fewer than three fields throws here. Shutdown then
                             // fails before any task is created, but after the old tasks were
                             // already deleted.
-                            String[] patterns = dateTimePattern.Split(a.DateSeparator.ToCharArray());
+                            String[] patterns = dateTimePattern.Split(dateFormat.DateSeparator.ToCharArray());
                             if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
-                                cMonth = cleanMonth;
+                                firstField = cleanMonth;
                             }
                             else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
-                                cMonth = cleanDay;
+                                firstField = cleanDay;
                             }
                             else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
-                                cMonth = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
+                                firstField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
                             }
 
 
                             if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
-                                cDay = cleanMonth;
+                                secondField = cleanMonth;
                             }
                             else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
-                                cDay = cleanDay;
+                                secondField = cleanDay;
                             }
                             else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
-                                cDay = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
+                                secondField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
                             }
 
 
                             if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
-                                cYear = cleanMonth;
+                                thirdField = cleanMonth;
 
                             }
                             else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
-                                cYear = cleanDay;
+                                thirdField = cleanDay;
 
                             }
                             else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
-                                cYear = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
+                                thirdField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
 
                             }
                         }
@@ -1972,7 +1972,7 @@ namespace PowerMgmt
                             return false;
                         }
 
-                        String arg = "/create /s " + Config.ComputerName + " /SC ONCE /tn \"Shutdown\" /SD " + cMonth + "/" + cDay + "/" + cYear + " /ST " + hour + ":" + minute + " /F /RU USERS /IT /TR \"\\\"" + System.IO.Path.Combine(Application.StartupPath, "Turnoff.exe") + "\\\" " + Config.ShutdownTime.ToString(CultureInfo.CurrentCulture) + "\"";
+                        String arg = "/create /s " + Config.ComputerName + " /SC ONCE /tn \"Shutdown\" /SD " + firstField + "/" + secondField + "/" + thirdField + " /ST " + hour + ":" + minute + " /F /RU USERS /IT /TR \"\\\"" + System.IO.Path.Combine(Application.StartupPath, "Turnoff.exe") + "\\\" " + Config.ShutdownTime.ToString(CultureInfo.CurrentCulture) + "\"";
 
 
 
@@ -2023,7 +2023,7 @@ namespace PowerMgmt
                             }
                         } while (trycounter < 6);
 
-                        arg = "/create /s " + Config.ComputerName + " /SC ONCE /tn \"ShutdownLO\" /SD " + cMonth + "/" + cDay + "/" + cYear + " /ST " + hour + ":" + minute + " /F /RU SYSTEM /NP /RL HIGHEST /TR \"\\\"" + System.IO.Path.Combine(Application.StartupPath, "Turnoff.exe") + "\\\" -S\"";
+                        arg = "/create /s " + Config.ComputerName + " /SC ONCE /tn \"ShutdownLO\" /SD " + firstField + "/" + secondField + "/" + thirdField + " /ST " + hour + ":" + minute + " /F /RU SYSTEM /NP /RL HIGHEST /TR \"\\\"" + System.IO.Path.Combine(Application.StartupPath, "Turnoff.exe") + "\\\" -S\"";
 
                         schtaksinfo = new ProcessStartInfo();
                         schtaksinfo.FileName = "Schtasks.exe";
