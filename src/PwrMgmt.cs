@@ -181,7 +181,7 @@ namespace PowerMgmt
              // The fully qualified host name from DNS is used rather than the bare machine name.
              // Both the AMT connection and schtasks /s receive it.
              System.Net.IPHostEntry computerInformation = System.Net.Dns.GetHostEntry(System.Environment.MachineName);
-            Config.ComputerName = computerInformation.HostName.ToString();
+            Config.ComputerName = computerInformation.HostName;
             // Any return of 1 from Main means input, verification or scheduling failed. The reason
             // goes to the console and to the log.
             if (!ParseInput(args))
@@ -840,53 +840,53 @@ namespace PowerMgmt
                     // fewer than three fields throws here, and the run stops with an "unrecognized
                     // Date format" message.
                     string[] patterns = dateTimePattern.Split(dateFormat.DateSeparator.ToCharArray());
-                    if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                    if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
                         firstField = months.ToString(CultureInfo.CurrentCulture);
                         todayFirstField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
                     }
-                    else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                    else if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
                         firstField = days.ToString(CultureInfo.CurrentCulture);
                         todayFirstField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
                     }
-                    else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                    else if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
                         firstField = years.ToString(CultureInfo.CurrentCulture);
                         todayFirstField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
                     }
 
 
-                    if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                    if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
                         secondField = months.ToString(CultureInfo.CurrentCulture);
                         todaySecondField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
                     }
-                    else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                    else if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
                         secondField = days.ToString(CultureInfo.CurrentCulture);
                         todaySecondField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
                     }
-                    else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                    else if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
                         secondField = years.ToString(CultureInfo.CurrentCulture);
                         todaySecondField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
                     }
 
 
-                    if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                    if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                     {
                         thirdField = months.ToString(CultureInfo.CurrentCulture);
                         todayThirdField = DateTime.Now.Month.ToString(CultureInfo.CurrentCulture);
 
                     }
-                    else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                    else if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                     {
                         thirdField = days.ToString(CultureInfo.CurrentCulture);
                         todayThirdField = DateTime.Now.Day.ToString(CultureInfo.CurrentCulture);
 
                     }
-                    else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                    else if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                     {
                         thirdField = years.ToString(CultureInfo.CurrentCulture);
                         todayThirdField = DateTime.Now.Year.ToString(CultureInfo.CurrentCulture);
@@ -1557,7 +1557,7 @@ namespace PowerMgmt
             }
             else
             {
-                Console.WriteLine("Unsupport AMT version found.  Must be 6.1 or higher."); ;
+                Console.WriteLine("Unsupport AMT version found.  Must be 6.1 or higher.");
                 WriteLog(System.DateTime.Now.ToString() + " - PowerOn: Non-supported AMT Version found");
                 return false;
 
@@ -1845,7 +1845,6 @@ namespace PowerMgmt
                         }
                     } while (trycounter < 6);
 
-                    Convert.ToInt32(minute, CultureInfo.CurrentCulture);
                     WriteLog(System.DateTime.Now.ToString() + " - Shutdown: Scheduling weekly reoccuring shutdown at logged off");
 
                     // The logged-off task runs as SYSTEM with no stored password (/NP) and highest
@@ -1921,45 +1920,45 @@ namespace PowerMgmt
                             // fails before any task is created, but after the old tasks were
                             // already deleted.
                             String[] patterns = dateTimePattern.Split(dateFormat.DateSeparator.ToCharArray());
-                            if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                            if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
                                 firstField = cleanMonth;
                             }
-                            else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                            else if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
                                 firstField = cleanDay;
                             }
-                            else if (patterns[0].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                            else if (patterns[0].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
                                 firstField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
                             }
 
 
-                            if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                            if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
                                 secondField = cleanMonth;
                             }
-                            else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                            else if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
                                 secondField = cleanDay;
                             }
-                            else if (patterns[1].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                            else if (patterns[1].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
                                 secondField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
                             }
 
 
-                            if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('M'))
+                            if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('M'))
                             {
                                 thirdField = cleanMonth;
 
                             }
-                            else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('D'))
+                            else if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('D'))
                             {
                                 thirdField = cleanDay;
 
                             }
-                            else if (patterns[2].ToString(CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
+                            else if (patterns[2].ToUpper(CultureInfo.CurrentCulture).Contains('Y'))
                             {
                                 thirdField = Config.InputTime.Year.ToString(CultureInfo.CurrentCulture);
 
