@@ -1316,17 +1316,17 @@ namespace PowerMgmt
             
             if (timeDifference < 0)
             {
-                TimeSpan f = PC.Subtract(AMT);
-                WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: AMT Time spans OS time by " + f);
+                TimeSpan difference = PC.Subtract(AMT);
+                WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: AMT Time spans OS time by " + difference);
 
                 // Hours and Minutes are the components of the TimeSpan, not totals. For example, a
                 // gap of 0:00:45 has Minutes 0 and counts as a match.
-                if (f.Hours > 0)
+                if (difference.Hours > 0)
                 {
                     //Go to Universal
                     WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is more than a minute so will try again after changing to universal time");
                 }
-                else if (f.Minutes < DelayTime)
+                else if (difference.Minutes < DelayTime)
                 {
                     //Close time don't add more time to delay
                     WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is close by 1 minute no delay added.  AMT time is : " + AMT.ToString() + " and OS time is " + PC.ToString());
@@ -1348,15 +1348,15 @@ namespace PowerMgmt
             else
             {
                 //we need to wait
-                TimeSpan bighandM = AMT.Subtract(PC);
-                WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: AMT Time is later than OS time by " + bighandM);
+                TimeSpan difference = AMT.Subtract(PC);
+                WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: AMT Time is later than OS time by " + difference);
 
-                if (bighandM.Hours > 0)
+                if (difference.Hours > 0)
                 {
                     //Go to Universal
                     WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is more than a minute so will try again after changing to universal time");
                 }
-                else if (bighandM.Minutes < DelayTime)
+                else if (difference.Minutes < DelayTime)
                 {
                     //Close time don't add more time to delay
                     WriteLog(System.DateTime.Now.ToString() + " - Checking OS/AMT Time: Time is close by 1 minute no delay added.  AMT time is : " + AMT.ToString() + " and OS time is " + PC.ToString());
@@ -2137,7 +2137,7 @@ namespace PowerMgmt
                 String strLine = null;
                 int intCurrentLineCount = 0;
                 int intDeleteLowerThan = 0;
-                bool foundSE = false;
+                bool foundRunStart = false;
                 // Lines up to this number are dropped. For example, with 2150 lines, lines 1 to
                 // 150 go.
                 intDeleteLowerThan = intLogLineCount - 2000;
@@ -2153,9 +2153,9 @@ namespace PowerMgmt
                             {
                                 // Among the kept lines, copying starts at the first "Begin EWS",
                                 // so the trimmed log always starts at the beginning of a run.
-                                if (strLine.Contains("Begin EWS") || foundSE)
+                                if (strLine.Contains("Begin EWS") || foundRunStart)
                                 {
-                                    foundSE = true;
+                                    foundRunStart = true;
                                     sw.WriteLine(strLine);
                                 }
 
